@@ -39,8 +39,8 @@ namespace TextControl.TPEdit
         }
 
         /// <summary>
-        /// Steps: error handlers, check for the configuration file, user settings and logging,
-        /// reading the configuration, runtime version check, command line, then the main window.
+        /// Steps: error handlers, check for the configuration file, reading the configuration, user
+        /// settings and logging, runtime version check, command line, then the main window.
         /// </summary>
         public void start(String[] args)
         {
@@ -76,6 +76,27 @@ namespace TextControl.TPEdit
                 if (!File.Exists(configFile))
                 {
                     var message = String.Format("Fehler beim Lesen der Konfiguration:\n\nDatei fehlt: {0}", configFile);
+                    MessageBox.Show(message, "Start", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    retValue = false;
+                }
+            }
+
+            //---------------------------------------------
+            //---------------------------------------------
+            //--- Konfigurationsdatei einlesen
+            //---------------------------------------------
+            //---------------------------------------------
+            if (retValue)
+            {
+                try
+                {
+            	    // Deserializes the whole XML file into Config; a parse error aborts the start
+            	    // with its message.
+            	    runtimeConfig.config = Common.XmlFactory.LoadFromFile<Config.Config>(configFile);
+                }
+                catch (System.Exception e)
+                {
+                    var message = String.Format("Fehler beim Lesen der Konfiguration:\n\n{0}", e.Message);
                     MessageBox.Show(message, "Start", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     retValue = false;
                 }
@@ -173,26 +194,6 @@ namespace TextControl.TPEdit
                 AppDomain.CurrentDomain.ProcessExit += new EventHandler(CurrentDomain_ProcessExit);
             }
 
-            //---------------------------------------------
-            //---------------------------------------------
-            //--- Konfigurationsdatei einlesen
-            //---------------------------------------------
-            //---------------------------------------------
-            if (retValue)
-            {
-                try
-                {
-            	    // Deserializes the whole XML file into Config; a parse error aborts the start
-            	    // with its message.
-            	    runtimeConfig.config = Common.XmlFactory.LoadFromFile<Config.Config>(configFile);
-                }
-                catch (System.Exception e)
-                {
-                    var message = String.Format("Fehler beim Lesen der Konfiguration:\n\n{0}", e.Message);
-                    MessageBox.Show(message, "Start", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    retValue = false;
-                }
-            }
             //---------------------------------------------
             //---------------------------------------------
             //--- Framework-Version pruefen

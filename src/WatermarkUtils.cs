@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using log4net;
 using TXTextControl;
+using Image = System.Drawing.Image;
 
 namespace TextControl.TPEdit
 {
