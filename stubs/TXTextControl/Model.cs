@@ -364,7 +364,6 @@ namespace TXTextControl
             using (Bitmap bitmap = new Bitmap(Math.Max(1, image.Width), Math.Max(1, image.Height)))
             using (MemoryStream stream = new MemoryStream())
             {
-                bitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
                 using (Graphics g = Graphics.FromImage(bitmap)) g.DrawImage(image, 0, 0, bitmap.Width, bitmap.Height);
                 bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 Init(stream.ToArray());
