@@ -282,7 +282,7 @@ namespace TextControl.TPEdit
                     watermark.type = Watermark.Type.FreeText;
                     watermark.freeText1 = nr;
                     watermark.freeTextN = nr;
-                    watermark.image1LikeN = true;
+                    watermark.freeLikeN = true;
 
                     LOGGER.DebugFormat("Watermark erkannt: {0}", nr);
                 }

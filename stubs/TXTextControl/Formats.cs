@@ -197,17 +197,18 @@ namespace TXTextControl
                 rtf.Append("\\fs").Append(s.Body.FontSize / 10).Append(' ');
                 int sectionStart = doc.StartOf(s);
                 string text = s.Body.Text;
+                // Fields and pictures in the order of their position in the text.
+                var marks = s.Body.Fields.Select(f => new { at = f.start, end = f.start + f.length, rtf = "{\\field{\\*\\fldinst MERGEFIELD " + Escape(String.Join(" ", f.Parameters.Select(Quote))) + "}{\\fldrslt " + Escape(f.Text) + "}}" })
+                    .Concat(doc.Images.Where(i => i.page == 0 && !String.IsNullOrEmpty(i.FileName) && i.TextPosition >= sectionStart && i.TextPosition <= sectionStart + text.Length)
+                    .Select(i => new { at = i.TextPosition - sectionStart, end = i.TextPosition - sectionStart, rtf = "{\\field{\\*\\fldinst INCLUDEPICTURE " + Escape(Quote(i.FileName)) + "}{\\fldrslt }}" }))
+                    .OrderBy(m => m.at);
                 int pos = 0;
-                foreach (ApplicationField f in s.Body.Fields.OrderBy(f => f.start))
+                foreach (var mark in marks)
                 {
-                    rtf.Append(Escape(text.Substring(pos, f.start - pos)));
-                    rtf.Append("{\\field{\\*\\fldinst MERGEFIELD ").Append(Escape(String.Join(" ", f.Parameters.Select(Quote))));
-                    rtf.Append("}{\\fldrslt ").Append(Escape(f.Text)).Append("}}");
-                    pos = f.start + f.length;
+                    rtf.Append(Escape(text.Substring(pos, mark.at - pos))).Append(mark.rtf);
+                    pos = mark.end;
                 }
                 rtf.Append(Escape(text.Substring(pos)));
-                foreach (Image i in doc.Images.Where(i => i.page == 0 && !String.IsNullOrEmpty(i.FileName) && i.TextPosition >= sectionStart && i.TextPosition <= sectionStart + text.Length))
-                    rtf.Append("{\\field{\\*\\fldinst INCLUDEPICTURE ").Append(Escape(Quote(i.FileName))).Append("}{\\fldrslt }}");
             }
             return rtf.Append("}\r\n").ToString();
         }
@@ -309,6 +310,7 @@ namespace TXTextControl
     internal class PdfPainter : IPainter
     {
         public static readonly string[] Fonts = { "Helvetica", "Helvetica-Bold", "Courier", "Courier-Bold" };
+        private static readonly Encoding WinAnsi = Encoding.GetEncoding(1252);
         public MemoryStream content;
         public List<Bitmap> pictures;
         private double pageHeight;
@@ -336,7 +338,7 @@ namespace TXTextControl
             foreach (char c in text)
             {
                 if (c == '(' || c == ')' || c == '\\') content.WriteByte((byte)'\\');
-                content.WriteByte(c < 256 ? (byte)c : (byte)'?');
+                content.Write(WinAnsi.GetBytes(new[] { c }), 0, 1);
             }
             Put(") Tj ET\n");
         }
