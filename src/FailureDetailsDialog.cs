@@ -21,7 +21,7 @@ namespace TextControl.TPEdit
             detailsBox.ReadOnly = true;
             detailsBox.ScrollBars = ScrollBars.Both;
             detailsBox.Dock = DockStyle.Fill;
-            detailsBox.Text = String.Join(Environment.NewLine + Environment.NewLine, details).Replace("\n", Environment.NewLine);
+            detailsBox.Text = String.Join("\n\n", details).Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
 
             Label message = new Label();
             message.Text = String.Join(Environment.NewLine, lines);
