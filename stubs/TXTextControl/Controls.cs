@@ -153,24 +153,22 @@ namespace TXTextControl
         private Document doc;
         private Selection selection;
 
-        private Document Doc { get { return doc; } }
-
         public void Create() { doc = new Document(); selection = null; }
         public void Dispose() { doc = null; }
         public VersionInfo GetVersionInfo() { return new VersionInfo(); }
 
-        public SectionCollection Sections { get { return new SectionCollection(Doc); } }
-        public Selection Selection { get { if (selection == null || selection.doc != Doc) selection = new Selection(Doc, null); return selection; } }
-        public void SelectAll() { Selection.Start = 0; Selection.Length = Doc.Text.Length; }
+        public SectionCollection Sections { get { return new SectionCollection(doc); } }
+        public Selection Selection { get { if (selection == null || selection.doc != doc) selection = new Selection(doc, null); return selection; } }
+        public void SelectAll() { Selection.Start = 0; Selection.Length = doc.Text.Length; }
         public void ResetTextBackColor() { Selection.TextBackColor = Color.Empty; }
-        public PageCollection GetPages() { return new PageCollection(Layout.Build(Doc)); }
-        public int Pages { get { return Layout.Build(Doc).Count; } }
-        public PageSize PageSize { get { return new PageSize(Doc); } }
-        public PageMargins PageMargins { get { return new PageMargins(Doc); } }
-        public MeasuringUnit PageUnit { get { return Doc.PageUnit; } set { Doc.PageUnit = value; } }
-        public ImageCollection Images { get { return new ImageCollection(Doc); } }
-        public List<Table> Tables { get { return Doc.Tables; } }
-        public ApplicationFieldCollection ApplicationFields { get { return new ApplicationFieldCollection(Doc); } }
+        public PageCollection GetPages() { return new PageCollection(Layout.Build(doc)); }
+        public int Pages { get { return Layout.Build(doc).Count; } }
+        public PageSize PageSize { get { return new PageSize(doc); } }
+        public PageMargins PageMargins { get { return new PageMargins(doc); } }
+        public MeasuringUnit PageUnit { get { return doc.PageUnit; } set { doc.PageUnit = value; } }
+        public ImageCollection Images { get { return new ImageCollection(doc); } }
+        public List<Table> Tables { get { return doc.Tables; } }
+        public ApplicationFieldCollection ApplicationFields { get { return new ApplicationFieldCollection(doc); } }
 
         public void Load(string text, StreamType type)
         {
@@ -181,23 +179,22 @@ namespace TXTextControl
 
         public void Save(out string text, StreamType type)
         {
-            text = type == StreamType.RichTextFormat ? Formats.WriteRtf(Doc) : Formats.WritePlain(Doc);
+            text = type == StreamType.RichTextFormat ? Formats.WriteRtf(doc) : Formats.WritePlain(doc);
         }
 
-        public void Save(out byte[] data, StreamType type) { data = Formats.WriteInternal(Doc); }
+        public void Save(out byte[] data, StreamType type) { data = Formats.WriteInternal(doc); }
 
         public void Save(string file, StreamType type, SaveSettings settings)
         {
-            if (type == StreamType.AdobePDF) Formats.WritePdf(Doc, file);
-            else if (type == StreamType.InternalUnicodeFormat) File.WriteAllBytes(file, Formats.WriteInternal(Doc));
-            else File.WriteAllText(file, type == StreamType.RichTextFormat ? Formats.WriteRtf(Doc) : Formats.WritePlain(Doc), Encoding.Default);
+            if (type == StreamType.AdobePDF) Formats.WritePdf(doc, file);
+            else if (type == StreamType.InternalUnicodeFormat) File.WriteAllBytes(file, Formats.WriteInternal(doc));
+            else File.WriteAllText(file, type == StreamType.RichTextFormat ? Formats.WriteRtf(doc) : Formats.WritePlain(doc), Encoding.Default);
         }
 
         /// <summary>Draws the page with the given one-based number on the printer's Graphics.</summary>
         public void Print(int page, PrintPageEventArgs e)
         {
-            List<Page> pages = Layout.Build(Doc);
-            Layout.Paint(Doc, pages, pages[page - 1], new GraphicsPainter(e.Graphics));
+            Layout.Paint(doc, Layout.Build(doc)[page - 1], new GraphicsPainter(e.Graphics));
         }
     }
 

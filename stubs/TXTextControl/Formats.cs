@@ -228,7 +228,7 @@ namespace TXTextControl
             foreach (Page page in pages)
             {
                 painter.Begin();
-                Layout.Paint(doc, pages, page, painter);
+                Layout.Paint(doc, page, painter);
                 int pageNumber = objects.Count + 1;
                 pageObjects.Add(pageNumber);
                 objects.Add(null);

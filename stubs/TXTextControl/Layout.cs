@@ -104,7 +104,7 @@ namespace TXTextControl
         }
 
         /// <summary>Draws one page: pictures behind the text, header, body, inline pictures, footer.</summary>
-        public static void Paint(Document doc, List<Page> pages, Page page, IPainter painter)
+        public static void Paint(Document doc, Page page, IPainter painter)
         {
             List<Image> onPage = doc.Images.Where(i => i.page == page.Number).ToList();
             foreach (Image image in onPage.Where(i => (i.InsertionMode & ImageInsertionMode.Behind) != 0))

@@ -77,9 +77,20 @@ namespace TXTextControl
         {
             int offset = Text.Length;
             Text += other.Text;
-            foreach (ApplicationField f in other.Fields) { f.start += offset; Fields.Add(f); }
-            foreach (PageNumberField f in other.PageFields) { f.start += offset; PageFields.Add(f); }
-            foreach (Span u in other.Underlines) { u.start += offset; Underlines.Add(u); }
+            Move(other.Fields, Fields, 0, offset);
+            Move(other.PageFields, PageFields, 0, offset);
+            Move(other.Underlines, Underlines, 0, offset);
+        }
+
+        /// <summary>Moves the spans starting at from or later to another part, shifted by offset.</summary>
+        private static void Move<T>(List<T> source, List<T> target, int from, int offset) where T : Span
+        {
+            foreach (T span in source.Where(x => x.start >= from).ToList())
+            {
+                source.Remove(span);
+                span.start += offset;
+                target.Add(span);
+            }
         }
 
         public TextPart Split(int at)
@@ -87,8 +98,9 @@ namespace TXTextControl
             TextPart tail = new TextPart { FontName = FontName, FontSize = FontSize, Bold = Bold, Italic = Italic, ForeColor = ForeColor, BackColor = BackColor };
             tail.Text = Text.Substring(at);
             Text = Text.Substring(0, at);
-            foreach (ApplicationField f in Fields.Where(f => f.start >= at).ToList()) { Fields.Remove(f); f.start -= at; tail.Fields.Add(f); }
-            foreach (PageNumberField f in PageFields.Where(f => f.start >= at).ToList()) { PageFields.Remove(f); f.start -= at; tail.PageFields.Add(f); }
+            Move(Fields, tail.Fields, at, -at);
+            Move(PageFields, tail.PageFields, at, -at);
+            Move(Underlines, tail.Underlines, at, -at);
             return tail;
         }
 
