@@ -707,9 +707,9 @@ namespace TextControl.TPEdit
 				TextControlUtils.SaveToFile(textControl, control.filename, control.codepage, errors, hints);
 				if (runtimeConfig.commandLine.langtext)
 					{
-					// The indexer requires that supplements were cached for this name, which Load
-					// does when langtext is set.
-					List<Supplement> supplements = controlSupplementDictionary[currentControlName];
+					// Load caches supplements when langtext is set; a joined document has none cached
+					// and starts from an empty list, filled from its merge fields.
+					List<Supplement> supplements = this.GetControlSupplements(currentControlName);
 					this.UpdateSupplements(supplements, textControl);
 
 					this.SaveSupplements(control.filename, supplements);

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using TextControl.External;
 using TXTextControl;
 using Xunit;
@@ -140,13 +139,21 @@ namespace TextControl.TPEdit.Tests
         {
             string folder = Setup.Folder();
             File.WriteAllText(Path.Combine(folder, "a.txt"), "Eins");
-            File.WriteAllText(Path.Combine(folder, "b.txt"), "Zwei");
+            File.WriteAllText(Path.Combine(folder, "b.rtf"), @"{\rtf1\ansi Zwei {\field{\*\fldinst MERGEFIELD Name}{\fldrslt Meier}}}");
             string output = Path.Combine(folder, "ergebnis.txt");
-            RuntimeConfig runtime = Setup.Runtime("/FILE:" + output, "/CONCAT", "/INDIR:" + folder, "/INPUT:a.txt", "/INPUT:b.txt", "/END:1", "/UTF8");
+            // The program itself, on a first start with no saved settings.
+            ProcessStartInfo start = new ProcessStartInfo("mono", String.Join(" ", new[] { "TPEdit.exe", "/FILE:" + output, "/CONCAT", "/INDIR:" + folder, "/INPUT:a.txt", "/INPUT:b.rtf", "/LTX:0", "/END:1", "/UTF8" }.Select(a => "\"" + a + "\"")));
+            start.UseShellExecute = false;
+            start.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Setup.Folder();
+            using (Process program = Process.Start(start))
+            {
+                if (!program.WaitForExit(60000))
+                    program.Kill();
+            }
 
-            Application.Run(new TPEditForm(runtime));
-
-            Assert.Equal("Eins\fZwei", File.ReadAllText(output));
+            Assert.Equal("Eins\fZwei Meier", File.ReadAllText(output));
+            Assert.Equal("Name;;Meier;;0", File.ReadAllText(Path.Combine(folder, "ergebnis.CSV")).TrimEnd());
         }
 
         [Fact]
