@@ -1046,7 +1046,7 @@ namespace TextControl.TPEdit
 				int maxlenTextBefore = (int) this.runtimeConfig.config.GetLongParameter("MergeField.textBefore.maxLength", -1);
 				int maxlenText =       (int) this.runtimeConfig.config.GetLongParameter("MergeField.text.maxLength", -1);
 				int maxlenTextAfter =  (int) this.runtimeConfig.config.GetLongParameter("MergeField.textAfter.maxLength", -1);
-				CsvReader reader = new CsvReader(filename);
+				using (CsvReader reader = new CsvReader(filename))
 				while (reader.ReadNextRecord())
 					{
 					if (reader.Fields.Count == 5)
@@ -1083,7 +1083,6 @@ namespace TextControl.TPEdit
 						lst.Add(supplement);
 						}
 					}
-				reader.Dispose();
 				}
 
 			return lst;
