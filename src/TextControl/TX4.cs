@@ -178,23 +178,23 @@ namespace TextControl
                 LOGGER.Error(msg);
                 return null;
             }
-            // With wDevFlags 3, a block follows the header behind a 16-bit length. The + 2 skips
-            // that length field itself.
-            int start = fhead.wSize;
-            if (fhead.wDevFlags == 3)
-            {
-                int devSize = BitConverter.ToUInt16(content, start);
-                start += devSize + 2; // + int16
-            }
-            // The extended format adds a second header plus wExtraSize bytes before the text.
-            if (extended)
-            {
-                tagFHEAD1 fhead1 = Common.Utils.ReadFromByte<tagFHEAD1>(content, start);
-                start += fhead1.wSize + fhead1.wExtraSize;
-            }
-
             try
             {
+                // With wDevFlags 3, a block follows the header behind a 16-bit length. The + 2
+                // skips that length field itself.
+                int start = fhead.wSize;
+                if (fhead.wDevFlags == 3)
+                {
+                    int devSize = BitConverter.ToUInt16(content, start);
+                    start += devSize + 2; // + int16
+                }
+                // The extended format adds a second header plus wExtraSize bytes before the text.
+                if (extended)
+                {
+                    tagFHEAD1 fhead1 = Common.Utils.ReadFromByte<tagFHEAD1>(content, start);
+                    start += fhead1.wSize + fhead1.wExtraSize;
+                }
+
                 byte[] binary = GetAfter(start, content);
                 content = binary;
             }
