@@ -289,6 +289,9 @@ namespace TextControl.TPEdit
                         }
                     }
                 }
+                // Each page's image holds its own copy, so the source pictures are released here.
+                if (image1 != null) image1.Dispose();
+                if (imageN != null) imageN.Dispose();
             }
         }
 
@@ -363,9 +366,10 @@ namespace TextControl.TPEdit
         {
             LOGGER.InfoFormat("Font erzeugen: {0}, {1}, {2}, {3}", fontname, fontsize, fontstyle, fontColor);
             Font font = new Font(fontname, fontsize, fontstyle);
-            if (font == null)
+            // A font that is not installed is silently replaced by another family.
+            if (!font.Name.Equals(fontname, StringComparison.OrdinalIgnoreCase))
             {
-                Boolean isInstalled = true;
+                Boolean isInstalled = false;
                 foreach (FontFamily family in FontFamily.Families)
                 {
                     if (family.Name.Equals(fontname))
@@ -423,7 +427,11 @@ namespace TextControl.TPEdit
                 g0.DrawString(text, font, fontbrush, bounds.Width/2 - sizef.Width/2,
                               bounds.Height/2 - sizef.Height/2, format);
                 g0.Restore(state0);
+                matrix0.Dispose();
             }            
+            font.Dispose();
+            fontbrush.Dispose();
+            format.Dispose();
             return watermarkMetafile;
         }
 
@@ -444,7 +452,10 @@ namespace TextControl.TPEdit
             Matrix matrix = new Matrix();
             matrix.Rotate(rotation, MatrixOrder.Append);
             path.Transform(matrix);                       
-            return path.GetBounds();
+            RectangleF bounds = path.GetBounds();
+            matrix.Dispose();
+            path.Dispose();
+            return bounds;
         }
 
         /// <summary>
