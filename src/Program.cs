@@ -18,7 +18,6 @@ namespace TextControl.TPEdit
         {
             try
             {
-                var baseDir = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
                 var program = new Start();
                 program.start(args);
             }

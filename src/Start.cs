@@ -160,11 +160,10 @@ namespace TextControl.TPEdit
 
                     FileInfo info = new FileInfo(Assembly.GetExecutingAssembly().Location);
                     string writeTime = info.LastWriteTime.ToString("g");
-                    // This holds the assembly version, not a date; the build time is taken from
-                    // the file's last write time.
-                    String date = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                    // The build time is taken from the file's last write time.
+                    String version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-                    Common.Execution.LOGGER.InfoFormat("Version {0} Erstellt {1}", date, writeTime);
+                    Common.Execution.LOGGER.InfoFormat("Version {0} Erstellt {1}", version, writeTime);
                     Common.Execution.LOGGER.InfoFormat(".NET {0} installiert", Environment.Version.ToString());
                     // Arguments are logged from index 0 to args.Length, quoted when they contain
                     // white space.
@@ -284,11 +283,11 @@ namespace TextControl.TPEdit
             {
                 // A temporary ServerTextControl is created only to read the version and is
                 // disposed right after.
-                ServerTextControl tmpAh = new ServerTextControl();
-                tmpAh.Create();
-                VersionInfo versionInfo = tmpAh.GetVersionInfo();
+                ServerTextControl versionControl = new ServerTextControl();
+                versionControl.Create();
+                VersionInfo versionInfo = versionControl.GetVersionInfo();
                 String txVersion = String.Format("{0}, {1}, {2} - {3}", versionInfo.Major, versionInfo.Minor, versionInfo.ServicePack, versionInfo.Level);
-                tmpAh.Dispose();
+                versionControl.Dispose();
                 String message = String.Format("TX-Version: {0}", txVersion);
                 Common.Execution.LOGGER.InfoFormat(message);
 
