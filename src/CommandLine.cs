@@ -78,7 +78,7 @@ namespace TextControl.TPEdit
         public bool logfont = false;
 
         [XmlAttribute(AttributeName = "ENCODING")]
-        [DefaultValue((int)0)]
+        [DefaultValue(0)]
         public int codepage = Encoding.Default.CodePage;
 
         /// <summary>
@@ -274,22 +274,20 @@ namespace TextControl.TPEdit
                 }
                 else if (arg.StartsWith(ARG_WATERMARK, true, Thread.CurrentThread.CurrentCulture))
                 {
-                    String nr = arg.Substring(ARG_WATERMARK.Length);
+                    String watermarkText = arg.Substring(ARG_WATERMARK.Length);
 
                     // Each /MARK: replaces any earlier watermark, also one from /DELMARK, with the
                     // same text on the first and following pages.
                     watermark = new Watermark();
                     watermark.type = Watermark.Type.FreeText;
-                    watermark.freeText1 = nr;
-                    watermark.freeTextN = nr;
+                    watermark.freeText1 = watermarkText;
+                    watermark.freeTextN = watermarkText;
                     watermark.freeLikeN = true;
 
-                    LOGGER.DebugFormat("Watermark erkannt: {0}", nr);
+                    LOGGER.DebugFormat("Watermark erkannt: {0}", watermarkText);
                 }
                 else if (arg.StartsWith(ARG_DELETE_WATERMARK, true, Thread.CurrentThread.CurrentCulture))
                 {
-                    String nr = arg.Substring(ARG_DELETE_WATERMARK.Length);
-
                     // A Watermark of type None, not null; the last of /MARK: and /DELMARK wins.
                     watermark = new Watermark();
                     watermark.type = Watermark.Type.None;
@@ -298,10 +296,9 @@ namespace TextControl.TPEdit
                 }
                 else if (arg.StartsWith(ARG_END, true, Thread.CurrentThread.CurrentCulture))
                 {
-                    String be = arg.Substring(ARG_END.Length);
+                    String end = arg.Substring(ARG_END.Length);
                     // /END:0 or a negative value leaves batch false.
-                    int beend = Int32.Parse(be);
-                    batch = beend > 0;
+                    batch = Int32.Parse(end) > 0;
                     LOGGER.DebugFormat("End erkannt: {0}", batch);
                 }
                 else if (arg.StartsWith(ARG_NOERG, true, Thread.CurrentThread.CurrentCulture))
