@@ -45,7 +45,7 @@ namespace TextControl.TPEdit
 		private BackgroundWorker backgroundWorker			= null;
 		private List<string>	errors						= new List<string>();
 		private List<string>	hints						= new List<string>();
-		private List<Control>	controlDictionary			= new List<Control>();
+		private List<Control>	controlList					= new List<Control>();
 		private Dictionary<string, byte[]> controlDataDictionary		= new Dictionary<string, byte[]>();
 		private Dictionary<string, List<Supplement>> controlSupplementDictionary = new Dictionary<string, List<Supplement>>();
 		private List<string> controlSectionDirty = new List<string>();
@@ -65,7 +65,7 @@ namespace TextControl.TPEdit
 			exportPath = null;
 			loadControl = null;
 			currentControlName = null;
-			controlDictionary.Clear();
+			controlList.Clear();
 			controlDataDictionary.Clear();
 			controlSupplementDictionary.Clear();
 			controlSectionDirty.Clear();
@@ -97,7 +97,7 @@ namespace TextControl.TPEdit
 
 		public List<Control> Controls
 			{
-			get { return controlDictionary; }
+			get { return controlList; }
 			}
 
 		public String CurrentControlName
@@ -140,8 +140,8 @@ namespace TextControl.TPEdit
 				backgroundWorker.ReportProgress(percent, state);
 				}
 
-			if (TextControl.TPEdit.DataModel.LOGGER.IsDebugEnabled)
-				TextControl.TPEdit.DataModel.LOGGER.Debug(state);
+			if (LOGGER.IsDebugEnabled)
+				LOGGER.Debug(state);
 			}
 
 		public void SetCancellationPending(bool value)
@@ -252,7 +252,7 @@ namespace TextControl.TPEdit
 			{
 			Control ret = null;
 
-			foreach (Control control in controlDictionary)
+			foreach (Control control in controlList)
 				{
 				if (controlName.Equals(control.name))
 					{
@@ -269,7 +269,7 @@ namespace TextControl.TPEdit
 
 			if (control != null)
 				{
-				controlDictionary.Remove(control);
+				controlList.Remove(control);
 				return true;
 				}
 
@@ -278,12 +278,12 @@ namespace TextControl.TPEdit
 
 		public bool RemoveControl(Control control)
 			{
-			return controlDictionary.Remove(control);
+			return controlList.Remove(control);
 			}
 
 		public void AddControl(Control control)
 			{
-			controlDictionary.Add(control);
+			controlList.Add(control);
 			}
 
 		public void UpdateControl(String controlName, byte[] data)
@@ -411,7 +411,7 @@ namespace TextControl.TPEdit
 			if ( logfont ) {
 				font = runtimeConfig.localSettings.fixedFont;
 			}
-			bool updatePageOffset = true;
+			bool firstInput = true;
 			bool done = true;
 			Section newSection = null;
 			foreach (string input in runtimeConfig.commandLine.input)
@@ -456,10 +456,9 @@ namespace TextControl.TPEdit
 
 				byte[] data = TextControlUtils.GetData(loadControl.name, includeControl, errors);
 
-				// updatePageOffset is true only for the first input. The first document fills the
-				// empty initial section, and every later one gets a fresh new-page section
-				// appended for it to land in.
-				if (!updatePageOffset)
+				// The first document fills the empty initial section, and every later one gets a
+				// fresh new-page section appended for it to land in.
+				if (!firstInput)
 					textControl.Sections.Add(SectionBreakKind.NewPage);
 
 				newSection = textControl.Sections.GetItem();
@@ -477,7 +476,7 @@ namespace TextControl.TPEdit
 					}
 				}
 
-				updatePageOffset = false;
+				firstInput = false;
 
 				}
 			if (done)
@@ -790,16 +789,14 @@ namespace TextControl.TPEdit
 						// Each missing image is replaced by an embedded placeholder picture,
 						// inserted at the same text position with the same insertion mode and
 						// location.
-						byte[] png = TextControl.Common.Utils.GetBinaryResourceByName("TextControl.TPEdit.Bild.emf", errorlist);
+						byte[] placeholder = TextControl.Common.Utils.GetBinaryResourceByName("TextControl.TPEdit.Bild.emf", errorlist);
 
 						foreach (TXTextControl.Image image in images)
 							{
 		
-							System.IO.MemoryStream stream = new System.IO.MemoryStream(png, 0, png.Length, false, true);
+							System.IO.MemoryStream stream = new System.IO.MemoryStream(placeholder, 0, placeholder.Length, false, true);
 							TXTextControl.Image newimage = new TXTextControl.Image(stream);
 							textControl.Images.Add(newimage, image.TextPosition);
-
-							System.Drawing.Point location = new System.Drawing.Point(image.Location.X, image.Location.Y);
 
 							newimage.InsertionMode = image.InsertionMode;
 
@@ -808,10 +805,10 @@ namespace TextControl.TPEdit
 							// showed. For example, an original 400 wide at 50 % shows 200; a
 							// placeholder 100 wide then needs 200 * 100 / 100 = 200 %. The result
 							// is truncated to int.
-							double scaledWidth = ((double) image.Size.Width * ((double) image.HorizontalScaling) / 100.0 );
-							double scaledHeight = ((double) image.Size.Height * ((double) image.VerticalScaling) / 100.0);
-							double scaledImageWidth = ((double) newimage.Size.Width);
-							double scaledImageHeight = ((double) newimage.Size.Height );
+							double scaledWidth = (double) image.Size.Width * image.HorizontalScaling / 100.0;
+							double scaledHeight = (double) image.Size.Height * image.VerticalScaling / 100.0;
+							double scaledImageWidth = newimage.Size.Width;
+							double scaledImageHeight = newimage.Size.Height;
 							double scalefactorX = scaledWidth * 100 / scaledImageWidth;
 							double scalefactorY = scaledHeight * 100 / scaledImageHeight;
 							newimage.HorizontalScaling = (int) scalefactorX;
@@ -981,7 +978,7 @@ namespace TextControl.TPEdit
 
 					TextControlUtils.SetData(currentControlName, textControl, data, errors);
 
-					if ((flags & TextControl.TPEdit.DataModel.HEADER) != 0)
+					if ((flags & HEADER) != 0)
 						{
 						this.CreateHeaderFooter(textControl, control);
 						}
@@ -1191,7 +1188,7 @@ namespace TextControl.TPEdit
 				done = Concat(flags);
 				}
 
-			if (done && (flags & TextControl.TPEdit.DataModel.LOAD) != 0)
+			if (done && (flags & LOAD) != 0)
 				{
 				state = "Laden...";
 				printProgress(-1, state);
@@ -1245,7 +1242,7 @@ namespace TextControl.TPEdit
 
 			state = "Fertig";
 
-			TextControl.TPEdit.DataModel.LOGGER.Info("Prozessbearbeitung beendet.");
+			LOGGER.Info("Prozessbearbeitung beendet.");
 
 			// The result reflects only cancellation. A failed load or save still returns true, and
 			// the reasons are found in Errors.
