@@ -36,12 +36,12 @@ namespace TextControl
         /// Portrait sizes in twips; GetPageHeightWidth swaps them for landscape.
         /// </summary>
         public static readonly Size[] glptPageSize = new Size[] {
-            new Size(11906, 16837), // A4
-            new Size(8418,  11906), // A5
-            new Size(9978,  14174), // B5
-            new Size(12240, 15840), // US Letter 8 1/2 x 11 Zoll 
-            new Size(12240, 20160), // US Endlospapier 8.5"x14.0"
-            new Size(11906, 16837)  // A4
+            new Size(DINA4_X, DINA4_Y), // A4
+            new Size(DINA5_X, DINA5_Y), // A5
+            new Size(B5_X, B5_Y), // B5
+            new Size(USLET_X, USLET_Y), // US Letter 8 1/2 x 11 Zoll 
+            new Size(USLONG_X, USLONG_Y), // US Endlospapier 8.5"x14.0"
+            new Size(DINA4_X, DINA4_Y)  // A4
 		};
 
         public const int DINA4_X = 11906;  // Width DIN A4 in twips
@@ -102,7 +102,7 @@ namespace TextControl
             else
             {
                 size.width = glptPageSize[index].height;
-                size.height = glptPageSize[index].width; ;
+                size.height = glptPageSize[index].width;
             }
             return size;
         }
@@ -142,15 +142,15 @@ namespace TextControl
             {
                 // Twips per millimetre (1440 / 25.4), so values come out in mm rounded to 0.1: A4
                 // width 11906 gives 210.0 and height 16837 gives 297.0.
-                double dtwipscm = 56.69291338582677;
+                double dtwipsmm = 56.69291338582677;
                 page.size = GetPageHeightWidth(fhead.wPSize, true);
-                page.size.width = Math.Round(page.size.width / dtwipscm, 1);
-                page.size.height = Math.Round(page.size.height / dtwipscm, 1);
+                page.size.width = Math.Round(page.size.width / dtwipsmm, 1);
+                page.size.height = Math.Round(page.size.height / dtwipsmm, 1);
                 page.margin = new Margin();
-                page.margin.left = Math.Round(fhead.left / dtwipscm, 1);
-                page.margin.top = Math.Round(fhead.top / dtwipscm, 1);
-                page.margin.right = Math.Round(fhead.right / dtwipscm, 1);
-                page.margin.bottom = Math.Round(fhead.bottom / dtwipscm, 1);
+                page.margin.left = Math.Round(fhead.left / dtwipsmm, 1);
+                page.margin.top = Math.Round(fhead.top / dtwipsmm, 1);
+                page.margin.right = Math.Round(fhead.right / dtwipsmm, 1);
+                page.margin.bottom = Math.Round(fhead.bottom / dtwipsmm, 1);
                 page.headerFooterDistance = new HeaderFooterDistance();
                 // Header and footer distances reuse the top and bottom margins.
                 page.headerFooterDistance.firstPageHeaderDistance = page.margin.top;
@@ -195,8 +195,7 @@ namespace TextControl
                     start += fhead1.wSize + fhead1.wExtraSize;
                 }
 
-                byte[] binary = GetAfter(start, content);
-                content = binary;
+                content = GetAfter(start, content);
             }
             catch (Exception e)
             {
