@@ -149,12 +149,12 @@ namespace TextControl.TPEdit.Print
             PaperSource sourcePS = null;
             if (!String.IsNullOrEmpty(source))
             {
-                int ksid = 0;
-                if (int.TryParse(source, out ksid))
+                int rawKind = 0;
+                if (int.TryParse(source, out rawKind))
                 {
                     foreach (PaperSource ps in printerSettings.PaperSources)
                     {
-                        if (ps.RawKind == ksid)
+                        if (ps.RawKind == rawKind)
                         {
                             sourcePS = ps;
                             break;
@@ -162,7 +162,7 @@ namespace TextControl.TPEdit.Print
                     }
                     if (sourcePS == null)
                     {
-                        LOGGER.WarnFormat("Unbekannter Schacht {0} für Drucker {1}", ksid, printerSettings.PrinterName);
+                        LOGGER.WarnFormat("Unbekannter Schacht {0} für Drucker {1}", rawKind, printerSettings.PrinterName);
                     }
                 }
             }
