@@ -21,7 +21,7 @@ namespace TextControl.TPEdit
             // library's.
             Assembly assembly = typeof(TXTextControl.TextControl).Assembly;
             TXTextControl.TextControl tx = new TXTextControl.TextControl();
-            ((System.Windows.Forms.Control)tx).CreateControl();
+            tx.CreateControl();
             TXTextControl.VersionInfo vi = tx.GetVersionInfo();
             string version = string.Format("{0}, {1}, {2} - {3}", vi.Major, vi.Minor, vi.ServicePack, vi.Level);
             tx.Dispose();

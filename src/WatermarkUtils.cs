@@ -413,7 +413,6 @@ namespace TextControl.TPEdit
                 g0.SmoothingMode = SmoothingMode.AntiAlias;
                 g0.PageUnit = GraphicsUnit.Display;
 
-                RectangleF r = new RectangleF(0, 0, bounds.Width, bounds.Height);
                 float x = bounds.Width / 2;
                 float y = bounds.Height / 2;
 
